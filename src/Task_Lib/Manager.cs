@@ -120,16 +120,18 @@ namespace Task_Lib {
     }
     public void Register_Task(Task task) {
       // Resetting before the add means a waiter cannot see "drained" once a task is in the buffer.
-      all_drained.Reset();
-      lock (buffer)
+      lock (buffer) {
+        all_drained.Reset();
         buffer.Add(task);
+      }
       if (Is_Running)
         any_work.Set();
     }
     public void Register_Tasks(IEnumerable<Task> task) {
-      all_drained.Reset();
-      lock (buffer)
+      lock (buffer) {
+        all_drained.Reset();
         buffer.AddRange(task);
+      }
       if (Is_Running)
         any_work.Set();
     }
@@ -152,20 +154,18 @@ namespace Task_Lib {
           if (disposed) {
             break;
           }
-          IEnumerable<Task> reg;
+          Task next;
           lock (buffer) {
             // The buffer is swapped out under the lock, so registering threads are blocked only
             // briefly.
             work.Add_Range(buffer);
             buffer.Clear();
           }
-          if (work.All(out reg)) {
-            all_drained.Reset();
-            foreach (var _i in reg) 
-            {
-              // A local copy gives each closure its own task. The foreach variable is shared
-              // across iterations in older C#.
-              var task = _i;
+          // Each task is taken out of the store as it is handed to the pool, earliest expiry
+          // first, so it is handed out once.
+          while (work.Try_Get(out next)) {
+              // A local copy gives each closure its own task.
+              var task = next;
               ThreadPool.QueueUserWorkItem(_ => {
                 try {
                   task.Run_Or_Expire(Now);
@@ -174,10 +174,12 @@ namespace Task_Lib {
                   On_Task_Exception(task, ex);
                 }
               });
-            }
-          } else {
-            all_drained.Set();
           }
+          // Drained only when nothing was registered meanwhile; such a task has woken the loop
+          // again.
+          lock (buffer)
+            if (buffer.Count == 0)
+              all_drained.Set();
         }
       } finally {
         any_work.Close();
