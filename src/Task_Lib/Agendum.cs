@@ -53,6 +53,8 @@ namespace Task_Lib {
       else {
         // Stores the time left. Example: scheduled for 500 with Now at 200 leaves 300 for Resume.
         suspended = scheduled.Value - this.Scheduler.Now;
+        // A new token, issued once the state is suspended, leaves the queued callback nothing to do.
+        this.token = new object();
         return true;
       }
     }
@@ -61,8 +63,8 @@ namespace Task_Lib {
       if (Interlocked.CompareExchange(ref state, INT_SCHEDULED, INT_SUSPENDED) != INT_SUSPENDED)
         return false;
       else {
-        // Resume keeps the current token, so the callback queued before Suspend is still accepted
-        // if it fires.
+        // Resume keeps the token that Suspend issued, which the callback queued before Suspend
+        // does not hold.
         object close = token;
         this.Scheduler.Schedule_After(suspended.Value, () => Maybe_Raise(close));
         scheduled = this.Scheduler.Now + suspended.Value;
@@ -135,7 +137,8 @@ namespace Task_Lib {
     private void Maybe_Raise(object token) {
       if (token != this.token)
         return;
-      if (Interlocked.Exchange(ref state, INT_RAISED) != INT_SCHEDULED)
+      // Only a scheduled job is raised; a suspended one stays suspended.
+      if (Interlocked.CompareExchange(ref state, INT_RAISED, INT_SCHEDULED) != INT_SCHEDULED)
         return;
       // The handler is copied so that an unsubscribe between the check and the call cannot leave
       // it null.
