@@ -379,7 +379,7 @@ namespace Task_Lib {
 				throw new ApplicationException("Should not happen");
 			// A wake-up more than 1 ms early only re-arms the timer for the remaining time.
 			if (first.Value - real_now > 1) {
-				timer.Set(first.Value - now());
+				timer.Set(Math.Max(0, first.Value - now()));
 			} else {
 				var fired_times = new List<long>();
 				var fired_acts = new List<List<Action>>();
@@ -407,7 +407,8 @@ namespace Task_Lib {
 				// scheduled more.
 				first = First_Key;
 				if (first != null) {
-					var delta = first.Value - now();
+					// Clamped like Schedule_At: a time passed meanwhile must not disarm the timer.
+					var delta = Math.Max(0, first.Value - now());
 					try {
 						timer.Set(delta);
 					} catch (ArgumentOutOfRangeException) {
@@ -461,9 +462,10 @@ namespace Task_Lib {
 			// Subtasks run in enumeration order and the first failure stops the rest.
 			Func<bool> work = () => {
 				foreach (var task in tasks) {
-					// Pushed before running, so the subtask that failed is unwound too.
+					// Pushed before running; the subtask that failed has rolled itself back, so
+					// unwinding passes it by.
 					ran.Push(task);
-					if (!task.Run())
+					if (!task.Run() || !task.Is_Successful)
 						return false;
 				}
 				return true;
@@ -472,7 +474,7 @@ namespace Task_Lib {
 				while (ran.Count > 0) {
 					// Unwinds in reverse order of running; Abort stops at the first failed
 					// rollback, and any other policy moves on to the next.
-					if (!ran.Pop().Run(true)) {
+					if (!ran.Pop().Roll_Back(rollback_handling)) {
 						if (rollback_handling == Task_Lib.Failure_Handling.Abort)
 							return false;
 					}
@@ -503,16 +505,19 @@ namespace Task_Lib {
 					ThreadPool.QueueUserWorkItem(_ => {
 						try {
 							close.Run();
-						} catch (Exception e) {
-							// Pool threads add to this list at the same time, so it is locked.
-							lock (exceptions)
-								exceptions.Add(e);
+						} catch (Exception) {
+							// The subtask keeps its exception, gathered below: it counts as done
+							// before this catch runs.
 						}
 					});
 				}
 				// Blocks until every subtask has finished before exceptions or results are
 				// examined.
 				Task.Wait_For_All(tasks);
+				foreach (var task in tasks) {
+					if (task.Has_Exception)
+						exceptions.Add(task.Exception);
+				}
 				if (exceptions.Count > 0)
 					throw new AggregateException(exceptions);
 				// Success only when every subtask ran OK; an expired, cancelled or rolled-back
@@ -527,7 +532,7 @@ namespace Task_Lib {
 				// Rolls back in reverse of the enumeration order, since no running order exists
 				// when subtasks run in parallel.
 				foreach (var task in tasks.Reverse()) {
-					if (!task.Run(true)) {
+					if (!task.Roll_Back(rollback_handling)) {
 						if (rollback_handling == Task_Lib.Failure_Handling.Abort)
 							return false;
 					}
@@ -539,13 +544,24 @@ namespace Task_Lib {
 			return root;
 		}
 
+		/// <summary>
+		/// All and By_Order expire every subtask in the order given, Only_Expired those whose expiry
+		/// is before the moment, and By_Expiry (both bits) every subtask, earliest expiry first.
+		/// </summary>
 		static Action<Moment> Make_Composite_Expiry(IEnumerable<Task> tasks, Expiry_Options expiry_options) {
-			return m => { };
+			var chosen = (expiry_options & Expiry_Options.By_Expiry) == Expiry_Options.By_Expiry ? tasks.OrderBy(task => task.Expiry) : tasks;
+			var every = (expiry_options & (Expiry_Options.All | Expiry_Options.By_Order)) != 0;
+			return m => {
+				foreach (var task in chosen) {
+					if (every || (expiry_options & Expiry_Options.Only_Expired) != 0 && task.Expiry < m)
+						task.Expire(m);
+				}
+			};
 		}
 
 		public Task Copy(Moment new_expiry) {
 			// The copy shares the delegates but starts again in NOT_STARTED with the new expiry.
-			return new Task(work, rollback, expired, new_expiry, true);
+			return new Task(work, rollback, expired, new_expiry, is_composite);
 		}
 
 
@@ -598,9 +614,10 @@ namespace Task_Lib {
 					state = (rollback() ? FAILED_ROLLED_BACK : ROLLBACK_FAILED);
 				}
 			} catch (Exception e) {
+				// Exception is set first, so whoever sees the state EXCEPTION finds it.
+				Exception = e;
 				state_before_exception = state;
 				state = EXCEPTION;
-				Exception = e;
 				throw;
 			} finally {
 				if (handle.Fresh)
@@ -608,6 +625,19 @@ namespace Task_Lib {
 				OnFinished();
 			}
 			return true;
+		}
+
+		/// <summary>
+		/// Unwinds a subtask: one that ran OK is rolled back, Retry calling its rollback until it
+		/// returns true; one not started only runs its rollback. False when the rollback failed.
+		/// </summary>
+		private bool Roll_Back(Failure_Handling rollback_handling) {
+			if (Interlocked.CompareExchange(ref state, ROLLING_BACK, RAN_OK) != RAN_OK)
+				return !Run(true) || state != ROLLBACK_FAILED;
+			bool ok;
+			while (!(ok = rollback()) && rollback_handling == Task_Lib.Failure_Handling.Retry) { }
+			state = ok ? FAILED_ROLLED_BACK : ROLLBACK_FAILED;
+			return ok;
 		}
 
 		protected virtual void OnFinished() {
