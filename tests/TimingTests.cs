@@ -118,9 +118,10 @@ namespace Task_Lib.Tests {
     static void Assert_Runs_In_Time_Order(Scheduler scheduler) {
       var order = new List<int>();
       var done = new ManualResetEvent(false);
+      var start = scheduler.Now;
       scheduler.Schedule_After(120, () => { lock (order) order.Add(3); done.Set(); });
-      scheduler.Schedule_At(scheduler.Now + 40, () => { lock (order) order.Add(1); });
-      scheduler.Schedule_After(80, () => { lock (order) order.Add(2); });
+      scheduler.Schedule_At(start + 40, () => { lock (order) order.Add(1); });
+      scheduler.Schedule_At(start + 80, () => { lock (order) order.Add(2); });
       Assert.True(done.WaitOne(patience));
       Assert.Equal(new[] { 1, 2, 3 }, order);
     }
