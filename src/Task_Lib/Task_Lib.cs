@@ -473,7 +473,7 @@ namespace Task_Lib {
 			Func<bool> unwind = () => {
 				while (ran.Count > 0) {
 					// Unwinds in reverse order of running; Abort stops at the first failed
-					// rollback, and any other policy moves on to the next.
+					// rollback, Ignore moves on to the next, and Retry has already retried it.
 					if (!ran.Pop().Roll_Back(rollback_handling)) {
 						if (rollback_handling == Task_Lib.Failure_Handling.Abort)
 							return false;
