@@ -57,6 +57,13 @@ namespace Task_Lib.Tests {
       slow.Wait_Until_Done();
       Assert.True(slow.Is_Successful);
       Task.Wait_For_All(new[] { slow, fast });
+
+      var cancelled = new Task(() => true);
+      var waiter = new Thread(cancelled.Wait_Until_Done) { IsBackground = true };
+      waiter.Start();
+      Thread.Sleep(50);
+      Assert.True(cancelled.Cancel());
+      Assert.True(waiter.Join(10000), "a wait on a cancelled task did not return");
     }
 
     [Fact]

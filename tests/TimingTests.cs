@@ -120,7 +120,9 @@ namespace Task_Lib.Tests {
       var done = new ManualResetEvent(false);
       var start = scheduler.Now;
       scheduler.Schedule_After(120, () => { lock (order) order.Add(3); done.Set(); });
-      scheduler.Schedule_At(start + 40, () => { lock (order) order.Add(1); });
+      // The first action outlasts the gap to the second, so the timer is re-armed for a time
+      // already past.
+      scheduler.Schedule_At(start + 40, () => { lock (order) order.Add(1); Thread.Sleep(60); });
       scheduler.Schedule_At(start + 80, () => { lock (order) order.Add(2); });
       Assert.True(done.WaitOne(patience));
       Assert.Equal(new[] { 1, 2, 3 }, order);

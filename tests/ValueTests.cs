@@ -1,3 +1,4 @@
+extern alias lib;
 using System;
 using System.Collections.Generic;
 using Xunit;
@@ -73,6 +74,15 @@ namespace Task_Lib.Tests {
       Assert.Equal(new[] { a, b }, aggregate.Exceptions);
       Assert.Same(a, aggregate.InnerException);
       Assert.Empty(new AggregateException("none").Exceptions);
+    }
+
+    [Fact]
+    public void Ordering_by_a_second_key_leaves_the_first_ordering_as_it_was() {
+      var pairs = new[] { new[] { 1, 1 }, new[] { 0, 2 }, new[] { 1, 0 }, new[] { 0, 3 } };
+      var by_first = lib::System.Linq.Enumerable.OrderBy(pairs, pair => pair[0]);
+      var then_second = by_first.CreateOrderedEnumerable(pair => pair[1], null, false);
+      Assert.Equal(new[] { pairs[1], pairs[3], pairs[2], pairs[0] }, then_second);
+      Assert.Equal(new[] { pairs[1], pairs[3], pairs[0], pairs[2] }, by_first);
     }
 
     static Task Make(Moment expiry) {

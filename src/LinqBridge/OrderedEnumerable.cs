@@ -20,8 +20,8 @@ namespace LinqBridge
         }
 
         /// <summary>
-        /// A list passed in from a parent is extended in place, not copied, so a chained ordering
-        /// appends its key to the same list.
+        /// A list passed in from a parent is copied before the key is appended, so the parent keeps
+        /// its own keys.
         /// </summary>
         private OrderedEnumerable(IEnumerable<T> source, List<Comparison<T>> comparisons, Func<T, K> keySelector, IComparer<K> comparer, bool descending)
         {
@@ -31,7 +31,7 @@ namespace LinqBridge
             _source = source;
             comparer = comparer ?? Comparer<K>.Default;
 
-            if (comparisons == null) comparisons = new List<Comparison<T>>(4);
+            comparisons = comparisons == null ? new List<Comparison<T>>(4) : new List<Comparison<T>>(comparisons);
             // Descending flips the sign: a key compare of 1 becomes -1.
             comparisons.Add((x, y) =>
                 (descending ? -1 : 1) * comparer.Compare(keySelector(x), keySelector(y)));

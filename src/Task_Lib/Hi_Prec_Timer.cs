@@ -96,6 +96,9 @@ namespace Task_Lib {
           // final event ends it.
           Set(chop, false); //All other pars of begin and end period have been already done.
         } else {
+          // The final event clears timer_id, as Low_Prec_Timer clears is_running, so a later Stop
+          // or Set neither kills the spent event nor ends the period again.
+          timer_id = 0;
           handler();
           timeEndPeriod(INT_RESOLUTION);
         }

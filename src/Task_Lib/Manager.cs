@@ -49,9 +49,13 @@ namespace Task_Lib {
         return;
       disposed = true;
       // Stop runs before any_work.Set, so the loop wakes, sees disposed, exits and closes both
-      // handles.
+      // handles; without a loop, they are closed here.
       Stop(true);
       any_work.Set();
+      if (thread == null) {
+        any_work.Close();
+        all_drained.Close();
+      }
     }
 
     #region Properties

@@ -374,7 +374,9 @@ namespace Task_Lib {
 
 		void Timer_Woken() {
 			var real_now = now();
-			var first = First_Key;
+			long? first;
+			lock (acts)
+				first = First_Key;
 			if (first == null)
 				throw new ApplicationException("Should not happen");
 			// A wake-up more than 1 ms early only re-arms the timer for the remaining time.
@@ -405,7 +407,8 @@ namespace Task_Lib {
 				}
 				// The earliest time is read again after the actions ran, since they may have
 				// scheduled more.
-				first = First_Key;
+				lock (acts)
+					first = First_Key;
 				if (first != null) {
 					// Clamped like Schedule_At: a time passed meanwhile must not disarm the timer.
 					var delta = Math.Max(0, first.Value - now());
@@ -663,7 +666,13 @@ namespace Task_Lib {
 		public bool Cancel() {
 			// Cancelling only succeeds from NOT_STARTED, so a running or finished task is left as
 			// it is.
-			return Interlocked.CompareExchange(ref state, CANCELLED, NOT_STARTED) == NOT_STARTED;
+			if (Interlocked.CompareExchange(ref state, CANCELLED, NOT_STARTED) != NOT_STARTED)
+				return false;
+			// Like Run and Expire, it wakes the waiters and raises Finished.
+			if (handle.Fresh)
+				handle.Value.Set();
+			OnFinished();
+			return true;
 		}
 
 
