@@ -370,13 +370,14 @@ namespace Task_Lib {
 			Schedule_At(now() + delay, act);
 		}
 
-		long? First_Key { get { if (acts.Keys.Count > 0) return acts.Keys[0]; else return null; } }
+		/// <summary>
+		/// Read under the lock, which Schedule_At already holds, since the timer reads it too.
+		/// </summary>
+		long? First_Key { get { lock (acts) { if (acts.Keys.Count > 0) return acts.Keys[0]; else return null; } } }
 
 		void Timer_Woken() {
 			var real_now = now();
-			long? first;
-			lock (acts)
-				first = First_Key;
+			var first = First_Key;
 			if (first == null)
 				throw new ApplicationException("Should not happen");
 			// A wake-up more than 1 ms early only re-arms the timer for the remaining time.
@@ -407,8 +408,7 @@ namespace Task_Lib {
 				}
 				// The earliest time is read again after the actions ran, since they may have
 				// scheduled more.
-				lock (acts)
-					first = First_Key;
+				first = First_Key;
 				if (first != null) {
 					// Clamped like Schedule_At: a time passed meanwhile must not disarm the timer.
 					var delta = Math.Max(0, first.Value - now());
