@@ -14,21 +14,17 @@ namespace Task_Lib {
       INT_RAISED = 2,
       INT_SCHEDULED = 1;
 
-    #region Run-Time-changes
     public event Action<Agendum> Raised;
-    #endregion
 
     public Scheduler Scheduler { get; private set; }
     public Agendum(Scheduler sch) {
       this.Scheduler = sch;
     }
     
-    #region Members changed to private: Care must be taken until methods become public.
     private int state;
     private long? scheduled;
     private long? suspended;
     private volatile object token;
-    #endregion
 
     public bool Schedule_After(long delay) {
       int prev = state;

@@ -17,16 +17,12 @@ namespace Task_Lib {
         Start();
     }
 
-    #region Members Changed to private: Care must be taken until methods become public.
     private readonly Work work = new Work();
     private volatile bool disposed;
     private volatile int running = 0;
     private readonly Stopwatch sw = new Stopwatch();
-    #endregion
 
-    #region Run-time Change
     public event Action<Manager, Task> Task_Exception;
-    #endregion
 
     /// <summary>
     /// Milliseconds from the stopwatch. Stopping the time freezes Now.
