@@ -131,7 +131,7 @@ namespace Task_Lib {
           return false;
 
         //Kill timer   
-        int result = timeKillEvent(copy);
+        timeKillEvent(copy);
         if (time_end_period)
           timeEndPeriod(INT_RESOLUTION);
         return true;
@@ -152,15 +152,12 @@ namespace Task_Lib {
       if (disposed != 0)
         throw new ObjectDisposedException("Hi_Prec_Timer");
 
-      WaitCallback QUI_callback = null;
       lock (locker) {
         Stop(time_begin_period);
         // A zero or negative delay runs handler on the thread pool without any native timer or
         // period change.
         if (delay <= 0) {
-          if (QUI_callback == null)
-            QUI_callback = _ => handler();
-          ThreadPool.QueueUserWorkItem(QUI_callback);
+          ThreadPool.QueueUserWorkItem(_ => handler());
           return;
         }
 

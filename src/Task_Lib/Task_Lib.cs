@@ -297,7 +297,7 @@ namespace Task_Lib {
 				throw new ArgumentNullException("now", "now is null.");
 			this.hi_prec = hi_prec;
 			// Both timers call back into Timer_Woken.
-			this.timer = !hi_prec ? (ITimer)new Low_Prec_Timer(Timer_Woken) : (ITimer)new Hi_Prec_Timer(Timer_Woken);
+			this.timer = !hi_prec ? new Low_Prec_Timer(Timer_Woken) : new Hi_Prec_Timer(Timer_Woken);
 			this.now = now;
 		}
 		private readonly bool hi_prec;
@@ -478,15 +478,14 @@ namespace Task_Lib {
 					// Unwinds in reverse order of running; Abort stops at the first failed
 					// rollback, Ignore moves on to the next, and Retry has already retried it.
 					if (!ran.Pop().Roll_Back(rollback_handling)) {
-						if (rollback_handling == Task_Lib.Failure_Handling.Abort)
+						if (rollback_handling == Failure_Handling.Abort)
 							return false;
 					}
 				}
 				return true;
 			};
 			var expiring = Make_Composite_Expiry(tasks, expiry_options);
-			var root = new Task(work, unwind, expiring, expiry, true);
-			return root;
+			return new Task(work, unwind, expiring, expiry, true);
 		}
 
 
@@ -536,15 +535,14 @@ namespace Task_Lib {
 				// when subtasks run in parallel.
 				foreach (var task in tasks.Reverse()) {
 					if (!task.Roll_Back(rollback_handling)) {
-						if (rollback_handling == Task_Lib.Failure_Handling.Abort)
+						if (rollback_handling == Failure_Handling.Abort)
 							return false;
 					}
 				}
 				return true;
 			};
 			var expiring = Make_Composite_Expiry(tasks, expiry_options);
-			var root = new Task(work, unwind, expiring, expiry, true);
-			return root;
+			return new Task(work, unwind, expiring, expiry, true);
 		}
 
 		/// <summary>
@@ -638,7 +636,7 @@ namespace Task_Lib {
 			if (Interlocked.CompareExchange(ref state, ROLLING_BACK, RAN_OK) != RAN_OK)
 				return !Run(true) || state != ROLLBACK_FAILED;
 			bool ok;
-			while (!(ok = rollback()) && rollback_handling == Task_Lib.Failure_Handling.Retry) { }
+			while (!(ok = rollback()) && rollback_handling == Failure_Handling.Retry) { }
 			state = ok ? FAILED_ROLLED_BACK : ROLLBACK_FAILED;
 			return ok;
 		}
@@ -805,7 +803,7 @@ namespace Task_Lib {
 		private const int EXCEPTION         = 8;
 		private const int CANCELLED         = 9;
 
-		private readonly Selveren.Service.Lazy<System.Threading.EventWaitHandle> handle = new Selveren.Service.Lazy<EventWaitHandle>(() => new ManualResetEvent(false));
+		private readonly Selveren.Service.Lazy<EventWaitHandle> handle = new Selveren.Service.Lazy<EventWaitHandle>(() => new ManualResetEvent(false));
 		private readonly bool is_composite;
 		private readonly Func<bool> work;
 		private readonly Func<bool> rollback;
