@@ -87,15 +87,14 @@ namespace Task_Lib {
       // The token is cleared first, so any queued callback becomes a no-op whether or not the
       // state change succeeds.
       Interlocked.Exchange(ref token, null);
-      int
-        now = Interlocked.CompareExchange(ref state, INT_CANCELLED, INT_SCHEDULED);
-      if (now == INT_SCHEDULED)
+      int prev = Interlocked.CompareExchange(ref state, INT_CANCELLED, INT_SCHEDULED);
+      if (prev == INT_SCHEDULED)
         return true;
       else {
         // A job that was never scheduled can also be cancelled, from state 0.
-        if (now == 0)
-          now = Interlocked.CompareExchange(ref state, INT_CANCELLED, 0);
-        return now == 0;
+        if (prev == 0)
+          prev = Interlocked.CompareExchange(ref state, INT_CANCELLED, 0);
+        return prev == 0;
       }
     }
 

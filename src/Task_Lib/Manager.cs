@@ -127,10 +127,10 @@ namespace Task_Lib {
       if (Is_Running)
         any_work.Set();
     }
-    public void Register_Tasks(IEnumerable<Task> task) {
+    public void Register_Tasks(IEnumerable<Task> tasks) {
       lock (buffer) {
         all_drained.Reset();
-        buffer.AddRange(task);
+        buffer.AddRange(tasks);
       }
       if (Is_Running)
         any_work.Set();

@@ -4,7 +4,7 @@ namespace System.Linq
     using System.Collections;
     using System.Collections.Generic;
 
-    #region IGrouping implementation
+    #region ILookup implementation
 
     /// <summary>
     /// Groups elements by key under the given comparer, one grouping per key.
