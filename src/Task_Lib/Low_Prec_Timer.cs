@@ -30,16 +30,16 @@ namespace Task_Lib {
 
     public void Set(long delay) {
       is_running = true;
-      // A period of -1 makes the thread pool timer fire once.
-      inner.Change(delay, -1L);
+      // An infinite period makes the thread pool timer fire once.
+      inner.Change(delay, Timeout.Infinite);
     }
 
     public bool Stop() {
       if (!is_running)
         return false;
       else {
-        // A due time of -1 disables the timer without disposing it.
-        inner.Change(-1, -1);
+        // An infinite due time disables the timer without disposing it.
+        inner.Change(Timeout.Infinite, Timeout.Infinite);
         is_running = false;
         return true;
       }
