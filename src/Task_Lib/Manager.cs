@@ -164,16 +164,16 @@ namespace Task_Lib {
           // Each task is taken out of the store as it is handed to the pool, earliest expiry
           // first, so it is handed out once.
           while (work.Try_Get(out next)) {
-              // A local copy gives each closure its own task.
-              var task = next;
-              ThreadPool.QueueUserWorkItem(_ => {
-                try {
-                  task.Run_Or_Expire(Now);
-                } catch (Exception ex) {
-                  // Exceptions go to Task_Exception instead of escaping on a thread pool thread.
-                  On_Task_Exception(task, ex);
-                }
-              });
+            // A local copy gives each closure its own task.
+            var task = next;
+            ThreadPool.QueueUserWorkItem(_ => {
+              try {
+                task.Run_Or_Expire(Now);
+              } catch (Exception ex) {
+                // Exceptions go to Task_Exception instead of escaping on a thread pool thread.
+                On_Task_Exception(task, ex);
+              }
+            });
           }
           // Drained only when nothing was registered meanwhile; such a task has woken the loop
           // again.
